@@ -49,7 +49,7 @@ public partial class AccountSignInWindow : Window
     {
         try
         {
-            var restored = await _accounts.RestoreAsync(_closed.Token);
+            var restored = await _accounts.RestoreSessionAsync(_closed.Token);
             if (restored)
             {
                 CompleteAccount();
@@ -88,7 +88,7 @@ public partial class AccountSignInWindow : Window
         {
             if (_choosingNickname)
             {
-                await _accounts.SetVoiceProfileAsync(NicknameInput.Text.Trim(), _closed.Token);
+                await _accounts.SetDisplayNameAsync(NicknameInput.Text.Trim(), _closed.Token);
                 CompleteAccount();
             }
             else if (_challenge is null && _registering)
@@ -123,7 +123,7 @@ public partial class AccountSignInWindow : Window
                 {
                     PasswordInput.Clear();
                     ConfirmPasswordInput.Clear();
-                    (LoginError.Text.Length > 0 ? LoginInput
+                    (LoginError.Text.Length > 0 ? (System.Windows.Controls.Control)LoginInput
                         : PasswordError.Text.Length > 0 ? PasswordInput
                         : ConfirmPasswordInput).Focus();
                     return;
@@ -136,7 +136,7 @@ public partial class AccountSignInWindow : Window
                     EmailInput.Focus();
                     return;
                 }
-                _challenge = await _accounts.RegisterAsync(login, password, confirmation, email,
+                _challenge = await _accounts.RegisterAsync(login, password, email,
                     _closed.Token);
                 ShowCodeEntry();
                 FocusCodeInput();
@@ -145,15 +145,22 @@ public partial class AccountSignInWindow : Window
             {
                 // One call finishes both sign-in and e-mail confirmation. The code comes from the
                 // recovery box or the digit control, depending on the mode.
-                await _accounts.CompleteLoginAsync(_challenge,
-                    _usingRecovery ? RecoveryInput.Text.Trim() : TotpDigits.Value,
-                    _closed.Token);
+                var code = _usingRecovery ? RecoveryInput.Text.Trim() : TotpDigits.Code;
+                await (_registering
+                    ? _accounts.VerifyEmailAsync(_challenge, code, _closed.Token)
+                    : _accounts.VerifyTwoFactorAsync(_challenge, code, _closed.Token));
                 CompleteAccount();
             }
             else
             {
-                _challenge = await _accounts.LoginAsync(LoginInput.Text.Trim(), PasswordInput.Password,
+                _challenge = await _accounts.SignInAsync(LoginInput.Text.Trim(), PasswordInput.Password,
                     _closed.Token);
+                // No challenge means the account has no second factor and is signed in already.
+                if (_challenge is null)
+                {
+                    CompleteAccount();
+                    return;
+                }
                 ShowCodeEntry();
                 FocusCodeInput();
             }

@@ -39,7 +39,7 @@ public partial class MainWindow
                 ParseDevice(MicrophonePicker.SelectedValue),
                 ParseDevice(SpeakerPicker.SelectedValue ?? -1),
                 microphone,
-                onFailure: () => Dispatcher.BeginInvoke(() =>
+                failed: () => Dispatcher.BeginInvoke(() =>
                 {
                     // The failure callback can run after this test was stopped or replaced by a
                     // newer one. Only the test that is still current may stop the audio and

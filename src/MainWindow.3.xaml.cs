@@ -226,7 +226,7 @@ private async void Deafen_Click(object sender, RoutedEventArgs e)
         // The sound and button change only after the media layer accepts the new state. The button
         // reads as active while sound is NOT deafened.
         await _media.SetDeafenedAsync(deafened);
-        _channelSounds.Play(deafened ? ChannelSound.Deafened : ChannelSound.Undeafened);
+        _channelSounds.Play(deafened ? ChannelSound.SoundDisabled : ChannelSound.SoundEnabled);
         SetControlState(DeafenButton, !deafened, deafened ? "Звук выключен" : "Звук включён");
     }
     catch (Exception exception)

@@ -14,8 +14,6 @@ namespace SyroTro.Native;
 
 public partial class MainWindow : Window
 {
-    private static readonly HttpClient HealthClient = new() { Timeout = TimeSpan.FromSeconds(5) };
-
     private async Task RunPingLoopAsync(Uri server, CancellationTokenSource cancellation)
     {
         while (!cancellation.IsCancellationRequested)
@@ -26,7 +24,7 @@ public partial class MainWindow : Window
                 watch.Stop();
                 response.EnsureSuccessStatusCode();
                 await Dispatcher.InvokeAsync(() => PingText.Text = $" · {watch.ElapsedMilliseconds} мс");
-            } catch (OperationCanceledException) { break; } catch {
+            } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { break; } catch {
                 await Dispatcher.InvokeAsync(() => PingText.Text = " · ping —");
             }
             // Probes run 10 seconds apart, and a cancellation during the wait ends the loop.
@@ -95,7 +93,7 @@ public partial class MainWindow : Window
         var mark = new Button { Content = "Отметить проблему", IsEnabled = _activeRoomId is not null, HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(9, 5, 9, 5) };
         mark.SetResourceReference(BackgroundProperty, "PanelRaisedBrush");
         mark.SetResourceReference(Control.BorderBrushProperty, "BorderBrush");
-        mark.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
+        mark.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         var markStatus = new TextBlock { Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap };
         markStatus.SetResourceReference(ForegroundProperty, "TextSecondaryBrush");
         mark.Click += async (_, _) => {
@@ -134,7 +132,7 @@ public partial class MainWindow : Window
         var refresh = new Button { Content = "Обновить", Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(9, 5, 9, 5) };
         refresh.SetResourceReference(BackgroundProperty, "PanelRaisedBrush");
         refresh.SetResourceReference(Control.BorderBrushProperty, "BorderBrush");
-        refresh.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
+        refresh.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         refresh.Click += async (_, _) => { timer.Start(); await RefreshQualityAsync(); };
         dialog.Closed += (_, _) => timer.Stop();
         body.Children.Add(text); body.Children.Add(refresh);
@@ -224,7 +222,7 @@ public partial class MainWindow : Window
         // MicrophoneEnabled.
         _preferences = _preferences.PushToTalk ? _preferences with { PushToTalkEnabled = armed } : _preferences with { MicrophoneEnabled = armed };
         SavePreferencesQuietly();
-        _channelSounds.Play(armed ? ChannelSound.MicrophoneOn : ChannelSound.MicrophoneOff);
+        _channelSounds.Play(armed ? ChannelSound.MicrophoneEnabled : ChannelSound.MicrophoneDisabled);
         RefreshTalkTimer();
         await ApplyMicrophoneStateAsync();
     }

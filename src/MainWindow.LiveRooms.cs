@@ -20,24 +20,7 @@ public partial class MainWindow
         // The loop captures this local source, not the field, so a later call that replaces and
         // cancels the field still stops the loop started here.
         var cancellation = _pingCancellation = new System.Threading.CancellationTokenSource();
-        _ = System.Threading.Tasks.Task.Run(async () =>
-        {
-            // The loop runs only for wss servers. Any other scheme leaves the monitor idle once
-            // the previous one is cancelled.
-            while (!cancellation.IsCancellationRequested && server.Scheme == Uri.UriSchemeWss)
-            {
-                // A timeout retries after 5_000 and other failures after 10_000.
-                // OperationCanceledException is not caught, so cancellation ends the task.
-                try
-                {
-                    // The value the ping returns is passed as the wait before the next ping.
-                    // Cancelling the token ends that wait early.
-                    await cancellation.Token.WhenCanceled(await _api.PingServerAsync(server));
-                }
-                catch (TimeoutException) { await cancellation.Token.WhenCanceled(5_000); }
-                catch (Exception exception) when (exception is not OperationCanceledException) { await cancellation.Token.WhenCanceled(10_000); }
-            }
-        });
+        _ = RunPingLoopAsync(server, cancellation);
     }
 
     private void UpdateRooms(IReadOnlyList<RoomInfo> rooms)

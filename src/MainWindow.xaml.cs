@@ -354,6 +354,7 @@ public partial class MainWindow : Window
         BookmarkServerAddress.Text = new Uri(_preferences.ServerUrl).Host;
         UpdateConnectionStatus("Не подключено", false);
         InitializeUpdates(updateRolledBack);
+        RoomInvite.RegisterLinkHandler();
         Loaded += async (_, _) => await RefreshMediaDevicesAsync();
     }
     private void OpenSettings_Click(object sender, RoutedEventArgs e) => SettingsOverlay.Visibility = Visibility.Visible;
@@ -380,7 +381,7 @@ public partial class MainWindow : Window
     }
     private async void OpenGuestServer_Click(object sender, RoutedEventArgs e)
     {
-        await ConnectServerAsync(GuestServerUrl, _preferences.DisplayName, allowAnonymous: false);
+        await ConnectServerAsync(GuestServerUrl, _preferences.DisplayName, closeSettings: false);
     }
     private async void SignOut_Click(object sender, RoutedEventArgs e)
     {
@@ -421,10 +422,10 @@ public partial class MainWindow : Window
         // Повторное нажатие останавливает уже запущенную проверку вместо
         // запуска второго звукового потока.
         if (_testingMicrophone) StopAudioTest();
-        else StartAudioTest(testMicrophone: true);
+        else StartAudioTest(microphone: true);
     }
     /// <summary>
     /// Unlike the microphone check, this button always starts a test and never toggles one off.
     /// </summary>
-    private void CheckSpeakers_Click(object sender, RoutedEventArgs e) => StartAudioTest(testMicrophone: false);
+    private void CheckSpeakers_Click(object sender, RoutedEventArgs e) => StartAudioTest(microphone: false);
 }

@@ -14,7 +14,7 @@ internal sealed class AudioDeviceTest : IDisposable
     public AudioDeviceTest(int microphone, int speaker, bool listenToMicrophone,
         Action failed)
     {
-        _output = new() { DeviceNumber = speaker, DesiredLatency = 85 };
+        _output = new() { DeviceNumber = speaker, BufferMilliseconds = 43 };
         _output.PlaybackStopped += (_, e) => { if (e.Exception != null) failed(); };
         try
         {

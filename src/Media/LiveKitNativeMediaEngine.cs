@@ -374,7 +374,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
 
     private WaveOutEvent CreatePlayback(int device, MixingSampleProvider mixer)
     {
-        var playback = new WaveOutEvent { DesiredLatency = 80, DeviceNumber = device };
+        var playback = new WaveOutEvent { BufferMilliseconds = 40, DeviceNumber = device };
         playback.PlaybackStopped += (sender, args) =>
         {
             if (sender == _playback && args.Exception is not null)
@@ -503,7 +503,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
             DiscardOnBufferOverflow = true,
         };
         var participantName = participant.Name;
-        var isScreenAudio = source == TrackSource.ScreenShareAudio;
+        var isScreenAudio = source == TrackSource.SourceScreenshareAudio;
         var input = new VolumeSampleProvider(buffer.ToSampleProvider())
         {
             Volume = isScreenAudio ? GetScreenAudioVolume(participantName) : GetParticipantVolume(participantName),
@@ -1209,7 +1209,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
             // Emit complete 20 ms chunks instead of every partial read.
             while (buffer.BufferedDuration >= TimeSpan.FromMilliseconds(20))
             {
-                var read = resampler.Read(floats, 0, floats.Length);
+                var read = resampler.Read(floats);
                 // Stop when the resampler yields nothing, so that a partly filled buffer cannot
                 // loop forever.
                 if (read <= 0) break;

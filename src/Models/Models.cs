@@ -40,3 +40,8 @@ public sealed record JoinRoomRequest(
     bool ScreenAudioSupported,
     string MediaProtocol
 );
+
+/// <summary>
+/// Count is how many people are in the room right now; Topic may be empty.
+/// </summary>
+public sealed record RoomInfo(string Id, string Name, string? Topic, int Count);

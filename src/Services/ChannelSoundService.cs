@@ -57,7 +57,7 @@ public sealed class ChannelSoundService : IDisposable
     {
         _stream = new MemoryStream(wave, false);
         _reader = new WaveFileReader(_stream);
-        _player = new WaveOutEvent { DeviceNumber = device, DesiredLatency = 80 };
+        _player = new WaveOutEvent { DeviceNumber = device, BufferMilliseconds = 40 };
         _player.Init(_reader);
         _player.Play();
     }

@@ -54,3 +54,42 @@ internal sealed class NativeAccountException(string message, string? field = nul
 /// </summary>
 internal sealed record AccountSessionDetails(string Id, string Client, DateTimeOffset? CreatedAt, bool Current, string DeviceName, DateTimeOffset? LastActiveAt);
 internal sealed record AccountSessionsResult(bool SignedOut, AccountSessionDetails[] Sessions);
+
+/// <summary>
+/// Keeps LauncherPreferences as JSON beside the other files in %LocalAppData%\SyroTro, so every
+/// setting the window saves is back at the next start.
+/// </summary>
+internal sealed class PreferencesStore(string? storagePath = null)
+{
+    private static readonly System.Text.Json.JsonSerializerOptions Options = new() { WriteIndented = true };
+    private readonly string _path = storagePath ?? Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "SyroTro", "preferences.json");
+
+    /// <summary>
+    /// A missing, unreadable or broken file gives the defaults, so a bad file never stops the app
+    /// from starting.
+    /// </summary>
+    public LauncherPreferences Load()
+    {
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<LauncherPreferences>(
+                File.ReadAllText(_path), Options) ?? new LauncherPreferences();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            return new LauncherPreferences();
+        }
+    }
+
+    public void Save(LauncherPreferences preferences)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        // Write-then-move, as the session store does, so a crash never leaves half a file.
+        var temporaryPath = _path + ".new";
+        File.WriteAllText(temporaryPath, System.Text.Json.JsonSerializer.Serialize(preferences, Options));
+        File.Move(temporaryPath, _path, overwrite: true);
+    }
+}

@@ -1,0 +1,121 @@
+// A plain stand-in for LiveKit's .NET SDK, which no registry serves here.
+// Participants and track publications. Publishing only assigns a sid and records the
+// publication; nothing is sent anywhere.
+
+using System.Collections.Concurrent;
+using LiveKit.Proto;
+
+namespace LiveKit.Rtc;
+
+public abstract class Participant
+{
+    private protected Participant(string identity, string name)
+    {
+        Identity = identity;
+        Name = name;
+    }
+
+    public string Identity { get; }
+    public string Name { get; }
+}
+
+public sealed class LocalParticipant : Participant
+{
+    private readonly Room _room;
+    private readonly ConcurrentDictionary<string, LocalTrackPublication> _publications = new();
+
+    // Without a server there is no token check, so the local identity stays empty.
+    internal LocalParticipant(Room room) : base("", "") => _room = room;
+
+    public IReadOnlyDictionary<string, LocalTrackPublication> TrackPublications => _publications;
+
+    /// <summary>Gives the track a new sid ("TR_" and 12 hex digits) and records its publication.</summary>
+    public Task<LocalTrackPublication> PublishTrackAsync(LocalTrack track, TrackPublishOptions options,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(track);
+        ArgumentNullException.ThrowIfNull(options);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!_room.IsConnected || !ReferenceEquals(_room.LocalParticipant, this))
+            throw new InvalidOperationException("The room is not connected.");
+        track.ThrowIfDisposed();
+        lock (track)
+        {
+            if (track.Publication is not null) throw new InvalidOperationException("The track is already published.");
+            var sid = "TR_" + Guid.NewGuid().ToString("N")[..12];
+            var publication = new LocalTrackPublication(sid, track, options.Source);
+            track.Publication = publication;
+            track.Sid = sid;
+            _publications[sid] = publication;
+            return Task.FromResult(publication);
+        }
+    }
+
+    /// <summary>Removes the publication with this sid; the track is left unpublished.</summary>
+    public Task UnpublishTrackAsync(string sid)
+    {
+        if (!_publications.TryRemove(sid, out var publication))
+            throw new InvalidOperationException($"No published track has sid {sid}.");
+        var track = publication.LocalTrack;
+        lock (track)
+        {
+            track.Publication = null;
+            track.Sid = "";
+        }
+        return Task.CompletedTask;
+    }
+}
+
+public sealed class RemoteParticipant : Participant
+{
+    private readonly Dictionary<string, RemoteTrackPublication> _publications = new();
+
+    internal RemoteParticipant(string identity, string name) : base(identity, name) { }
+
+    public IReadOnlyDictionary<string, RemoteTrackPublication> TrackPublications => _publications;
+}
+
+public abstract class TrackPublication
+{
+    private protected TrackPublication(string sid, string name, TrackKind kind, TrackSource source)
+    {
+        Sid = sid;
+        Name = name;
+        Kind = kind;
+        Source = source;
+    }
+
+    public string Sid { get; }
+    public string Name { get; }
+    public TrackKind Kind { get; }
+    public TrackSource Source { get; }
+    public bool Muted { get; internal set; }
+    public abstract Track? Track { get; }
+}
+
+public sealed class LocalTrackPublication : TrackPublication
+{
+    internal LocalTrackPublication(string sid, LocalTrack track, TrackSource source)
+        : base(sid, track.Name, track.Kind, source)
+    {
+        LocalTrack = track;
+        Muted = track.IsMuted;
+    }
+
+    internal LocalTrack LocalTrack { get; }
+    public override Track? Track => LocalTrack;
+}
+
+public sealed class RemoteTrackPublication : TrackPublication
+{
+    internal RemoteTrackPublication(string sid, string name, TrackKind kind, TrackSource source)
+        : base(sid, name, kind, source) { }
+
+    /// <summary>Set by subscribing; stays null here because no server delivers a track.</summary>
+    public override Track? Track => null;
+
+    /// <summary>Records the wish to receive the track. No track arrives without a server.</summary>
+    public void SetSubscribed(bool subscribed) => Subscribed = subscribed;
+
+    internal bool Subscribed { get; private set; }
+}

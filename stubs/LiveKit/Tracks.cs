@@ -1,0 +1,89 @@
+// A plain stand-in for LiveKit's .NET SDK, which no registry serves here.
+// Local tracks wrap a source and can be muted; remote tracks carry only a sid, and their stats
+// are always empty because nothing is received.
+
+using LiveKit.Proto;
+
+namespace LiveKit.Rtc;
+
+public abstract class Track
+{
+    private protected Track(string sid, string name, TrackKind kind)
+    {
+        Sid = sid;
+        Name = name;
+        Kind = kind;
+    }
+
+    /// <summary>Empty for a local track until it is published.</summary>
+    public string Sid { get; internal set; }
+    public string Name { get; }
+    internal TrackKind Kind { get; }
+}
+
+public abstract class LocalTrack : Track, IDisposable
+{
+    private bool _disposed;
+
+    private protected LocalTrack(string name, TrackKind kind) : base("", name, kind) { }
+
+    internal bool IsMuted { get; private set; }
+    internal LocalTrackPublication? Publication { get; set; }
+
+    /// <summary>Marks the track muted, and its publication too if it is published.</summary>
+    public void Mute() => SetMuted(true);
+
+    public void Unmute() => SetMuted(false);
+
+    public void Dispose() => _disposed = true;
+
+    internal void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed, this);
+
+    private void SetMuted(bool muted)
+    {
+        lock (this)
+        {
+            IsMuted = muted;
+            if (Publication is { } publication) publication.Muted = muted;
+        }
+    }
+}
+
+public sealed class LocalAudioTrack : LocalTrack
+{
+    private LocalAudioTrack(string name, AudioSource source) : base(name, TrackKind.KindAudio) => Source = source;
+
+    internal AudioSource Source { get; }
+
+    public static LocalAudioTrack Create(string name, AudioSource source)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        return new LocalAudioTrack(name, source);
+    }
+}
+
+public sealed class LocalVideoTrack : LocalTrack
+{
+    private LocalVideoTrack(string name, VideoSource source) : base(name, TrackKind.KindVideo) => Source = source;
+
+    internal VideoSource Source { get; }
+
+    public static LocalVideoTrack Create(string name, VideoSource source)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        return new LocalVideoTrack(name, source);
+    }
+}
+
+public sealed class RemoteAudioTrack : Track
+{
+    internal RemoteAudioTrack(string sid, string name) : base(sid, name, TrackKind.KindAudio) { }
+}
+
+public sealed class RemoteVideoTrack : Track
+{
+    internal RemoteVideoTrack(string sid, string name) : base(sid, name, TrackKind.KindVideo) { }
+
+    /// <summary>Always empty: nothing is received, so there is nothing to count.</summary>
+    public Task<IReadOnlyList<RtcStats>> GetStatsAsync() => Task.FromResult<IReadOnlyList<RtcStats>>([]);
+}
