@@ -74,8 +74,8 @@ public partial class MainWindow : Window
 
     private void CheckServerHealth()
     {
-        var server = ApiClient.NormalizeServerUrl(AppSettings.Load().ServerUrl);
-        var cancellation = new CancellationTokenSource();
+        var server = NormalizeServerOrigin(_preferences.ServerUrl);
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_updatesLifetime.Token);
 
         async Task Check()
         {
@@ -102,9 +102,9 @@ public partial class MainWindow : Window
                     PingText.Text = $" · ping {Math.Max(1, started.ElapsedMilliseconds)} ms";
                     // If update is missing or not an object, the previous _update stays.
                     if (update.ValueKind == JsonValueKind.Object)
-                        _update = update.Deserialize<UpdateInfo>(ApiClient.Json);
+                        _update = update.Deserialize<Services.NativeUpdates.Release>(ApiClient.Json);
                     ApplyUpdateState();
-                    AccountText.Text = NormalizeDisplayName((AppSettings.Load()
+                    AccountText.Text = NormalizeDisplayName((_preferences
                         .DisplayName ?? Environment.UserName).Replace("_", " ", StringComparison.Ordinal));
                     if (CurrentUserId is not null) ApiClient.SetBackupServerComplete(CurrentUserId, server.ToString(), backup);
                     RefreshMessageCenter();
