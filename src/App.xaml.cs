@@ -67,32 +67,41 @@ public partial class App : Application
             return;
         }
 
-        // With no arguments, sign-in comes first, and the display name becomes MainWindow's first
-        // argument.
-        if (arguments.Length == 0)
-        {
-            var accounts = new NativeAccountClient();
-            var authentication = new AccountSignInWindow(accounts);
-            var accepted = await authentication.ShowDialogAsync();
-            if (!accepted)
-            {
-                Shutdown();
-                return;
-            }
-            arguments = [accounts.DisplayName!];
-        }
-        else if (e.Args.Length == 2 && e.Args[0] == "--account-totp")
+        // The listener starts before any window, so a second start while the sign-in or TOTP
+        // window is up is kept as _pendingInvite.
+        _ = ListenForInvitesAsync(channel);
+        if (e.Args.Length == 2 && e.Args[0] == "--account-totp")
         {
             // No MainWindow is created here, so WPF's MainWindow is the TOTP window. Invites then
             // take the else branch below.
             new TotpWindow(e.Args[1]).Show();
-            _ = ListenForInvitesAsync(channel);
             return;
         }
-        MainWindow window = new(arguments.Length > 0 ? arguments[0] : null);
+
+        // Sign-in comes first on every other start. Closing the dialog would otherwise end the
+        // application before MainWindow exists, so only an explicit Shutdown ends it until then.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        var accounts = new NativeAccountClient();
+        var authentication = new AccountSignInWindow(accounts);
+        var accepted = await authentication.ShowDialogAsync();
+        if (!accepted)
+        {
+            Shutdown();
+            return;
+        }
+        MainWindow window = new(accounts, arguments.Contains("--syrotro-update-rolled-back"));
         MainWindow = window;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         window.Show();
-        _ = ListenForInvitesAsync(channel);
+        // Each invite joins a room, so only one is opened. One forwarded during sign-in is newer
+        // than the start arguments and wins. MainWindow is set above, so the listener hands later
+        // invites to the window itself.
+        var invite = _pendingInvite ?? arguments.Select(RoomInvite.Parse).LastOrDefault(item => item is not null);
+        _pendingInvite = null;
+        if (invite is not null)
+        {
+            await window.OpenInviteAsync(invite);
+        }
     }
 
     private async Task ListenForInvitesAsync(string channel)

@@ -53,8 +53,8 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         // Sign-in is required only on the default port of these hosts. The same host on another
         // port connects with the client token alone.
         if (serverOrigin.IsDefaultPort
-            && serverOrigin.Host is "voicehub.example" or "web.voicehub.example"
-                or "mirror.voicehub.example")
+            && serverOrigin.Host is "voice.example" or "web.voice.example"
+                or "alt.voice.example")
         {
             if (string.IsNullOrEmpty(accountToken))
             {
@@ -74,7 +74,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         var socket = new SocketIO(serverOrigin, options, services => services.AddSystemTextJson(SerializerOptions));
         socket.On("session:identity", context =>
         {
-            var identity = context.GetValue<SessionIdentity>();
+            var identity = context.GetValue<SessionIdentity>(0);
             // An identity with a blank token is ignored.
             if (!string.IsNullOrWhiteSpace(identity?.Token))
             {
@@ -90,7 +90,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
             // The revision is read when the list arrives. Any disconnect after that makes the
             // callback return false, even if the socket reconnects.
             var revision = Volatile.Read(ref roomListRevision);
-            var rooms = context.GetValue<RoomInfo[]>() ?? Array.Empty<RoomInfo>();
+            var rooms = context.GetValue<RoomInfo[]>(0) ?? Array.Empty<RoomInfo>();
             // The callback lets a subscriber check later whether this list is still current. It
             // stays true only while this socket is the active one, is connected, and has not
             // dropped since the list arrived.
@@ -100,7 +100,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         });
         socket.On("chat:message", context =>
         {
-            var message = context.GetValue<ChatMessage>();
+            var message = context.GetValue<ChatMessage>(0);
             if (message is not null && !string.IsNullOrWhiteSpace(message.Text))
             {
                 ChatReceived?.Invoke(message);
@@ -109,7 +109,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         });
         socket.On("peer:joined", context =>
         {
-            var participant = context.GetValue<ParticipantInfo>();
+            var participant = context.GetValue<ParticipantInfo>(0);
             if (participant is not null)
             {
                 PeerJoined?.Invoke(participant);
@@ -118,7 +118,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         });
         socket.On("peer:left", context =>
         {
-            var peerId = context.GetValue<string>();
+            var peerId = context.GetValue<string>(0);
             if (!string.IsNullOrWhiteSpace(peerId))
             {
                 PeerLeft?.Invoke(peerId);
@@ -127,7 +127,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         });
         socket.On("peer:poked", context =>
         {
-            var notice = context.GetValue<PokeNotice>();
+            var notice = context.GetValue<PokeNotice>(0);
             if (!string.IsNullOrWhiteSpace(notice?.Name))
             {
                 Poked?.Invoke(notice.Name);
@@ -136,7 +136,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         });
         socket.On("peer:state", context =>
         {
-            var participant = context.GetValue<ParticipantInfo>();
+            var participant = context.GetValue<ParticipantInfo>(0);
             if (participant is not null)
             {
                 PeerStateChanged?.Invoke(participant);
@@ -167,7 +167,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         {
             try
             {
-                var message = context.GetValue<string>();
+                var message = context.GetValue<string>(0);
                 ConnectionError?.Invoke(string.IsNullOrWhiteSpace(message) ? "Сервер отклонил подключение." : message);
             }
             catch
@@ -231,7 +231,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("room:join", [request], context =>
         {
             // An empty acknowledgement becomes a failed response instead of null.
-            var response = context.GetValue<JoinRoomResponse>() ?? new JoinRoomResponse(false, "Сервер вернул пустой ответ.", null, null, null);
+            var response = context.GetValue<JoinRoomResponse>(0) ?? new JoinRoomResponse(false, "Сервер вернул пустой ответ.", null, null, null);
             completion.TrySetResult(response);
             return Task.CompletedTask;
         });
@@ -262,7 +262,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("call:mark", [measurements], context =>
         {
             completion.TrySetResult(
-                context.GetValue<CallMarkResult>() ?? new CallMarkResult(false, null, 0, "Сервер не подтвердил метку."));
+                context.GetValue<CallMarkResult>(0) ?? new CallMarkResult(false, null, 0, "Сервер не подтвердил метку."));
             return Task.CompletedTask;
         });
         return await completion.Task.WaitAsync(TimeSpan.FromSeconds(6));
@@ -275,7 +275,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("peer:poke", [new { to = participantId }], context =>
         {
             // A missing or unreadable acknowledgement counts as a failed poke.
-            completion.TrySetResult(context.GetValue<PokeResult>()?.Ok ?? false);
+            completion.TrySetResult(context.GetValue<PokeResult>(0)?.Ok ?? false);
             return Task.CompletedTask;
         });
         return await completion.Task.WaitAsync(TimeSpan.FromSeconds(5));
