@@ -161,21 +161,13 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
             }
             return Task.CompletedTask;
         });
-        // The error payload may not read as a string, so any parse failure falls back to the
-        // generic message.
-        socket.On("connect_error", context =>
+        // SocketIOClient reports a refused handshake through OnError rather than as an event, with
+        // the server's message as text.
+        socket.OnError += (_, message) =>
         {
-            try
-            {
-                var message = context.GetValue<string>(0);
+            if (ReferenceEquals(_socket, socket))
                 ConnectionError?.Invoke(string.IsNullOrWhiteSpace(message) ? "Сервер отклонил подключение." : message);
-            }
-            catch
-            {
-                ConnectionError?.Invoke("Сервер отклонил подключение.");
-            }
-            return Task.CompletedTask;
-        });
+        };
         socket.OnConnected += (_, _) =>
         {
             if (ReferenceEquals(_socket, socket)) StatusChanged?.Invoke("Подключено к серверу");
@@ -231,7 +223,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("room:join", [request], context =>
         {
             // An empty acknowledgement becomes a failed response instead of null.
-            var response = context.GetValue<JoinRoomResponse>(0) ?? new JoinRoomResponse(false, "Сервер вернул пустой ответ.", null, null, null);
+            var response = ReadAck<JoinRoomResponse>(context) ?? new JoinRoomResponse(false, "Сервер вернул пустой ответ.", null, null, null);
             completion.TrySetResult(response);
             return Task.CompletedTask;
         });
@@ -262,7 +254,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("call:mark", [measurements], context =>
         {
             completion.TrySetResult(
-                context.GetValue<CallMarkResult>(0) ?? new CallMarkResult(false, null, 0, "Сервер не подтвердил метку."));
+                ReadAck<CallMarkResult>(context) ?? new CallMarkResult(false, null, 0, "Сервер не подтвердил метку."));
             return Task.CompletedTask;
         });
         return await completion.Task.WaitAsync(TimeSpan.FromSeconds(6));
@@ -275,7 +267,7 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
         await socket.EmitAsync("peer:poke", [new { to = participantId }], context =>
         {
             // A missing or unreadable acknowledgement counts as a failed poke.
-            completion.TrySetResult(context.GetValue<PokeResult>(0)?.Ok ?? false);
+            completion.TrySetResult(ReadAck<PokeResult>(context)?.Ok ?? false);
             return Task.CompletedTask;
         });
         return await completion.Task.WaitAsync(TimeSpan.FromSeconds(5));
@@ -332,6 +324,14 @@ public sealed class SyroTroSignalingClient : IAsyncDisposable
     }
 
     public async ValueTask DisposeAsync() => await DisconnectAsync();
+
+    // An acknowledgement without arguments has no index 0, for which SocketIOClient throws, and one
+    // of another shape fails to parse: both read as no answer.
+    private static T? ReadAck<T>(SocketIOClient.Common.Messages.IDataMessage ack) where T : class
+    {
+        try { return ack.GetValue<T>(0); }
+        catch (Exception exception) when (exception is ArgumentOutOfRangeException or JsonException) { return null; }
+    }
 
     private sealed record PokeResult(bool Ok);
     internal sealed record CallMarkResult(bool Ok, string? Id, long At, string? Error);
