@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace SyroTro.Native;
 
@@ -19,6 +20,14 @@ public partial class HelpGuideWindow : Window
         // Setting the index raises SelectionChanged, which fills the results for the first time.
         // Until then the list is empty.
         GuideCategory.SelectedIndex = 0;
+    }
+
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Escape) return;
+        // Handled first, so Escape does not also reach the search box while the window closes.
+        e.Handled = true;
+        Close();
     }
 
     private void FilterChanged(object sender, RoutedEventArgs e)

@@ -222,6 +222,9 @@ public partial class MainWindow
             ScreenFps = screen.Fps,
             ScreenBitrateKbps = (int)ScreenBitrateSlider.Value
         };
+        // The overlay pickers are handed to SaveSourceSelection on the next start, so they follow.
+        SourceCameraQualityPicker.SelectedValue = camera.Id;
+        SourceScreenQualityPicker.SelectedValue = screen.Id;
         _media.Configure(ToMediaSettings(_preferences));
         // Channel and chat sounds follow the chosen output device.
         _channelSounds.OutputDevice = _preferences.SpeakerDevice;

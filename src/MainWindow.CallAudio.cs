@@ -183,6 +183,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Switches live while in a call and saves the choice either way, so the next call opens it.
+    /// The settings pickers follow, so their next save keeps the choice.
     /// </summary>
     private async Task ChangeCallDeviceAsync(NativeMediaDevice device, bool microphone)
     {
@@ -191,11 +192,13 @@ public partial class MainWindow
         {
             if (_activeRoomId is not null) await _media.SwitchMicrophoneAsync(index);
             _preferences = _preferences with { MicrophoneDevice = index };
+            MicrophonePicker.SelectedValue = device.Id;
         }
         else
         {
             if (_activeRoomId is not null) await _media.SwitchSpeakerAsync(index);
             _preferences = _preferences with { SpeakerDevice = index };
+            SpeakerPicker.SelectedValue = device.Id;
             _channelSounds.OutputDevice = index;
             _chatSounds.OutputDevice = index;
         }

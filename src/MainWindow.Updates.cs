@@ -13,6 +13,12 @@ public partial class MainWindow : Window
     private Release? _update;
 
     /// <summary>
+    /// Null until the first check ends, then whether the last one answered, so settings call the
+    /// version current only on the server's word.
+    /// </summary>
+    private bool? _updateCheckAnswered;
+
+    /// <summary>
     /// The account service exposes no user id, so the signed-in display name stands in for it.
     /// Guests have none, and their backup state is not kept.
     /// </summary>
@@ -56,15 +62,22 @@ public partial class MainWindow : Window
     {
         var lines = new List<string>();
         if (_updateError.Length > 0) lines.Add(_updateError);
-        lines.Add(IsUpdateAvailable()
-            ? $"Доступна версия {_update!.Version}. Открой уведомление вверху, чтобы обновиться."
-            : "Установлена последняя версия.");
+        if (IsUpdateAvailable())
+            lines.Add($"Доступна версия {_update!.Version}. Открой уведомление вверху, чтобы обновиться.");
+        else if (_updateCheckAnswered is { } answered)
+            lines.Add(answered ? "Установлена последняя версия." : "Не удалось проверить обновления. Попробуй позже.");
         if (CurrentUserId is not null)
         {
             foreach (var server in ApiClient.CompletedBackupServers(CurrentUserId))
                 lines.Add($"Резервная копия на {server} готова.");
         }
         UpdateStatusText.Text = string.Join(Environment.NewLine, lines);
+    }
+
+    private void UpdateCheckFailed()
+    {
+        _updateCheckAnswered = false;
+        RefreshMessageCenter();
     }
 
     /// <summary>

@@ -86,6 +86,7 @@ public partial class MainWindow : Window
                 // GetAsync buffers the whole body by default, so the ping covers the full download
                 // but not the parsing.
                 started.Stop();
+                if (!response.IsSuccessStatusCode && !cancellation.IsCancellationRequested) Dispatcher.Invoke(UpdateCheckFailed);
                 if (!response.IsSuccessStatusCode || cancellation.IsCancellationRequested) return;
                 using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation.Token));
                 document.RootElement.TryGetProperty("update", out var update);
@@ -100,11 +101,12 @@ public partial class MainWindow : Window
                     if (cancellation.IsCancellationRequested) return;
                     // Math.Max keeps a very fast local reply from showing as 0 ms.
                     PingText.Text = $" · ping {Math.Max(1, started.ElapsedMilliseconds)} ms";
+                    _updateCheckAnswered = true;
                     // If update is missing or not an object, the previous _update stays.
                     if (update.ValueKind == JsonValueKind.Object)
                         _update = update.Deserialize<Services.NativeUpdates.Release>(ApiClient.Json);
                     ApplyUpdateState();
-                    AccountText.Text = NormalizeDisplayName((_preferences
+                    AccountText.Text = NormalizeDisplayName((_accounts.DisplayName ?? _preferences
                         .DisplayName ?? Environment.UserName).Replace("_", " ", StringComparison.Ordinal));
                     if (CurrentUserId is not null) ApiClient.SetBackupServerComplete(CurrentUserId, server.ToString(), backup);
                     RefreshMessageCenter();
@@ -116,8 +118,12 @@ public partial class MainWindow : Window
             catch (Exception)
             {
                 // A timeout, bad JSON or wrong type shows a dash. A non-success status returns
-                // early and leaves the last ping.
-                Dispatcher.Invoke(() => PingText.Text = " · ping —");
+                // early and leaves the last ping. Both count as a failed update check.
+                Dispatcher.Invoke(() =>
+                {
+                    PingText.Text = " · ping —";
+                    UpdateCheckFailed();
+                });
             }
         }
 

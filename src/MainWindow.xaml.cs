@@ -332,6 +332,7 @@ public partial class MainWindow : Window
         ThemePicker.SelectedValue = _preferences.ThemeId;
         ChannelSoundsCheck.IsChecked = _preferences.ChannelSoundsEnabled;
         ChannelSoundVolume.Value = _preferences.ChannelSoundVolume;
+        ChannelSoundVolumeText.Text = $"{_preferences.ChannelSoundVolume}%";
         CameraQualityPicker.ItemsSource = CameraQualities;
         CameraQualityPicker.SelectedValue = QualityId(_preferences.CameraWidth, _preferences.CameraHeight, _preferences.CameraFps);
         ScreenQualityPicker.ItemsSource = ScreenQualities;
