@@ -13,9 +13,15 @@ public partial class MainWindow
     private const int MicrophoneHotkeyId = 0x5359;
     private const int WmHotkey = 0x0312;
     private const uint VkF9 = 0x78;
+    private const uint ModNoRepeat = 0x4000;
     private bool _assigningTalkKey;
     private bool _talkKeyHeld;
     private bool _microphoneHotkeyRegistered;
+    /// <summary>
+    /// The number of the microphone the watcher lost with none left to take over. The engine still
+    /// holds it, so choosing that number again must reopen it rather than be skipped as unchanged.
+    /// </summary>
+    private int? _lostMicrophoneIndex;
 
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int key);
@@ -49,11 +55,12 @@ public partial class MainWindow
         };
         _audioDeviceTimer.Tick += async (_, _) => await CheckAudioDevicesAsync();
         _media.AudioDeviceFailed += microphone => _ = Dispatcher.InvokeAsync(() => ReopenAudioDeviceAsync(microphone));
-        // F9 is registered with Windows so it works while another program has the focus.
+        // F9 is registered with Windows so it works while another program has the focus. Without
+        // key repeat, holding it toggles the microphone once.
         SourceInitialized += (_, _) =>
         {
             var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
-            _microphoneHotkeyRegistered = RegisterHotKey(source.Handle, MicrophoneHotkeyId, 0, VkF9);
+            _microphoneHotkeyRegistered = RegisterHotKey(source.Handle, MicrophoneHotkeyId, ModNoRepeat, VkF9);
             source.AddHook((IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled) =>
             {
                 if (message == WmHotkey && wParam.ToInt32() == MicrophoneHotkeyId)
@@ -80,6 +87,7 @@ public partial class MainWindow
         _talkTimer.Stop();
         _audioDeviceTimer.Stop();
         _talkKeyHeld = false;
+        _lostMicrophoneIndex = null;
         UpdateAudioDeviceNotice("");
     }
 
@@ -190,7 +198,8 @@ public partial class MainWindow
         var index = int.Parse(device.Id);
         if (microphone)
         {
-            if (_activeRoomId is not null) await _media.SwitchMicrophoneAsync(index);
+            if (_activeRoomId is not null) await _media.SwitchMicrophoneAsync(index, reopen: index == _lostMicrophoneIndex);
+            _lostMicrophoneIndex = null;
             _preferences = _preferences with { MicrophoneDevice = index };
             MicrophonePicker.SelectedValue = device.Id;
         }
@@ -215,7 +224,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Watches for plugged and unplugged devices during a call. When the open device is gone, the
-    /// first remaining one (or the system output) takes over.
+    /// first remaining one (or the system output) takes over. A headset takes its microphone and
+    /// its output in the same tick, so each is handled and reported on its own.
     /// </summary>
     private async Task CheckAudioDevicesAsync()
     {
@@ -225,32 +235,42 @@ public partial class MainWindow
         var lostSpeaker = _lastSpeakers.FirstOrDefault(device => device.Id == _media.ActiveSpeakerIndex?.ToString());
         _lastMicrophones = microphones;
         _lastSpeakers = speakers;
-        try
+        var notices = new List<string>();
+        if (lostMicrophone is not null && !microphones.Contains(lostMicrophone))
         {
-            if (lostMicrophone is not null && !microphones.Contains(lostMicrophone))
+            try
             {
                 if (microphones.Length == 0)
                 {
-                    UpdateAudioDeviceNotice($"Микрофон «{lostMicrophone.Name}» отключён. Подключи микрофон.");
-                    return;
+                    _lostMicrophoneIndex = _media.ActiveMicrophoneIndex;
+                    notices.Add($"Микрофон «{lostMicrophone.Name}» отключён. Подключи микрофон.");
                 }
-                await _media.SwitchMicrophoneAsync(0, reopen: true);
-                UpdateAudioDeviceNotice($"Микрофон «{lostMicrophone.Name}» отключён. Теперь работает «{microphones[0].Name}».");
+                else
+                {
+                    await _media.SwitchMicrophoneAsync(0, reopen: true);
+                    notices.Add($"Микрофон «{lostMicrophone.Name}» отключён. Теперь работает «{microphones[0].Name}».");
+                }
             }
-            else if (lostSpeaker is not null && !speakers.Contains(lostSpeaker))
+            catch (Exception error)
+            {
+                notices.Add(UserFacingError(error));
+            }
+        }
+        if (lostSpeaker is not null && !speakers.Contains(lostSpeaker))
+        {
+            try
             {
                 await _media.SwitchSpeakerAsync(-1, reopen: true);
-                UpdateAudioDeviceNotice($"«{lostSpeaker.Name}» отключено. Звук идёт в системное устройство Windows.");
+                notices.Add($"«{lostSpeaker.Name}» отключено. Звук идёт в системное устройство Windows.");
             }
-            else
+            catch (Exception error)
             {
-                UpdateAudioDeviceNotice("Список звуковых устройств изменился. Выбрать другое можно в меню ▾ рядом с микрофоном.");
+                notices.Add(UserFacingError(error));
             }
         }
-        catch (Exception error)
-        {
-            UpdateAudioDeviceNotice(UserFacingError(error));
-        }
+        UpdateAudioDeviceNotice(notices.Count > 0
+            ? string.Join(Environment.NewLine, notices)
+            : "Список звуковых устройств изменился. Выбрать другое можно в меню ▾ рядом с микрофоном.");
     }
 
     /// <summary>
