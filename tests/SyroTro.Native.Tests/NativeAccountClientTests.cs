@@ -70,7 +70,8 @@ public sealed class NativeAccountClientTests : IDisposable
         _api.Routes["POST register"] = (HttpStatusCode.Accepted, new { challenge });
         _api.Routes["POST verify-email"] = (HttpStatusCode.Created, new { ok = true, token = Token });
         _api.Routes["GET session"] = (HttpStatusCode.OK, new { id = "s1" });
-        _api.Routes["POST profile"] = (HttpStatusCode.OK, new { id = "s1", displayName = "Anya" });
+        // The server answers with the name it stored, which need not be the one that was sent.
+        _api.Routes["POST profile"] = (HttpStatusCode.OK, new { id = "s1", displayName = "Anya_2" });
 
         Assert.Equal(challenge, await _client.RegisterAsync("anya", "password1", "anya@mail.example", default));
         await _client.VerifyEmailAsync(challenge, "123456", default);
@@ -78,7 +79,7 @@ public sealed class NativeAccountClientTests : IDisposable
         Assert.Null(_client.DisplayName);
         await _client.SetDisplayNameAsync("Anya", default);
 
-        Assert.Equal("Anya", _client.DisplayName);
+        Assert.Equal("Anya_2", _client.DisplayName);
         Assert.Equal((Token, "{\"displayName\":\"Anya\"}"), (_api.Requests[^1].Token, _api.Requests[^1].Body));
     }
 

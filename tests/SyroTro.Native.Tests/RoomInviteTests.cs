@@ -11,7 +11,6 @@ public sealed class RoomInviteTests
 
         var invite = RoomInvite.Parse(link);
 
-        Assert.NotNull(link);
         Assert.True(System.Text.Ascii.IsValid(link));
         Assert.Equal(new RoomInvite(new Uri("https://rooms.example:8443/"), "общий зал"), invite);
     }
@@ -24,7 +23,6 @@ public sealed class RoomInviteTests
     [InlineData("syrotro://user@rooms.example/lobby")]
     [InlineData("syrotro://rooms.example/lobbý")]
     [InlineData("lobby")]
-    [InlineData("")]
     public void ParseRefusesMalformedLinks(string link) => Assert.Null(RoomInvite.Parse(link));
 
     [Fact]

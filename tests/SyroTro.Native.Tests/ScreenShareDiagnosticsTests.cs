@@ -8,7 +8,8 @@ namespace SyroTro.Native.Tests;
 
 /// <summary>
 /// ScreenShareDiagnostics is static, so every test points it at its own folder and handler. The
-/// collection runs apart from the other classes, whose media tests write to the same log.
+/// collection runs apart from the other classes, so that no other test can write to the static log
+/// while one of these reads it.
 /// </summary>
 [CollectionDefinition(nameof(ScreenShareDiagnosticsTests), DisableParallelization = true)]
 [Collection(nameof(ScreenShareDiagnosticsTests))]

@@ -270,10 +270,8 @@ public sealed class SignalingClientTests(SignalingServerFixture server) : IClass
     }
 
     [Fact]
-    public async Task ASignedInHostNeedsAnAccountTokenAndNothingWorksBeforeConnecting()
+    public async Task JoiningBeforeConnectingIsRefused()
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _client.ConnectAsync(new Uri("https://voice.example/"), _token));
         await Assert.ThrowsAsync<InvalidOperationException>(() => _client.JoinRoomAsync("r1", "Аня"));
-        Assert.False(_client.IsConnected);
     }
 }

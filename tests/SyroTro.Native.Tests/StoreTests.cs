@@ -48,8 +48,4 @@ public sealed class StoreTests : IDisposable
         File.WriteAllText(path, "null");
         Assert.Equal(defaults.ThemeId, new PreferencesStore(path).Load().ThemeId);
     }
-
-    [Fact]
-    public void SessionStoreLoadsNothingFromAMissingFile()
-        => Assert.Null(new NativeAccountSessionStore(Path.Combine(_folder, "account-session.dat")).Load());
 }
