@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
+using SocketIOClient;
 using SyroTro.Native.Models;
 using SyroTro.Native.Services;
 using Xunit;
@@ -131,6 +133,14 @@ public sealed class SignalingClientTests(SignalingServerFixture server) : IClass
 
         await server.DropAsync(_token);
         await closed;
+        // SocketIOClient does not reconnect a socket the server dropped, and the app makes a new
+        // one instead, so the test connects the same socket again: the drop alone must keep the
+        // old list stale.
+        var socket = (SocketIO)typeof(SyroTroSignalingClient)
+            .GetField("_socket", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_client)!;
+        Assert.True(SpinWait.SpinUntil(() => !socket.Connected, TimeSpan.FromSeconds(10)));
+        await socket.ConnectAsync();
+        Assert.True(_client.IsConnected);
         Assert.False(isCurrent());
     }
 
