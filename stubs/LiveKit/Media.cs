@@ -18,15 +18,11 @@ public sealed class AudioFrame
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(numChannels);
         ArgumentOutOfRangeException.ThrowIfNegative(samplesPerChannel);
-        if ((long)samplesPerChannel * numChannels > data.Length)
-            throw new ArgumentException("The data holds fewer samples than the frame describes.", nameof(data));
         _data = data;
-        SampleRate = sampleRate;
         NumChannels = numChannels;
         SamplesPerChannel = samplesPerChannel;
     }
 
-    internal int SampleRate { get; }
     internal int NumChannels { get; }
     internal int SamplesPerChannel { get; }
 
@@ -41,55 +37,34 @@ public sealed class VideoFrame
         ArgumentNullException.ThrowIfNull(data);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
-        // Bgra is the only buffer type: four bytes per pixel.
-        if ((long)width * height * 4 > data.Length)
-            throw new ArgumentException("The data is smaller than a BGRA frame of this size.", nameof(data));
         Width = width;
         Height = height;
-        Type = type;
         DataBytes = data;
     }
 
     public int Width { get; }
     public int Height { get; }
-    internal VideoBufferType Type { get; }
     public byte[] DataBytes { get; }
 }
 
 public sealed class AudioSource : IDisposable
 {
-    private bool _disposed;
-
     public AudioSource(int sampleRate, int numChannels, int queueSizeMs)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(numChannels);
         ArgumentOutOfRangeException.ThrowIfNegative(queueSizeMs);
-        SampleRate = sampleRate;
-        NumChannels = numChannels;
     }
 
-    internal int SampleRate { get; }
-    internal int NumChannels { get; }
+    /// <summary>Accepts the frame and drops it.</summary>
+    public void CaptureFrame(AudioFrame frame) => ArgumentNullException.ThrowIfNull(frame);
 
-    /// <summary>Checks the frame matches the source's format, then drops it.</summary>
-    public void CaptureFrame(AudioFrame frame)
-    {
-        ArgumentNullException.ThrowIfNull(frame);
-        ObjectDisposedException.ThrowIf(_disposed, this);
-        if (frame.SampleRate != SampleRate || frame.NumChannels != NumChannels)
-            throw new ArgumentException(
-                $"Frame is {frame.SampleRate} Hz × {frame.NumChannels}, source is {SampleRate} Hz × {NumChannels}.",
-                nameof(frame));
-    }
-
-    public void Dispose() => _disposed = true;
+    /// <summary>Holds nothing, since frames are dropped.</summary>
+    public void Dispose() { }
 }
 
 public sealed class VideoSource : IDisposable
 {
-    private bool _disposed;
-
     public VideoSource(int width, int height, bool isScreencast)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
@@ -97,13 +72,10 @@ public sealed class VideoSource : IDisposable
     }
 
     /// <summary>Accepts the frame and drops it.</summary>
-    public void CaptureFrame(VideoFrame frame, long timestampUs)
-    {
-        ArgumentNullException.ThrowIfNull(frame);
-        ObjectDisposedException.ThrowIf(_disposed, this);
-    }
+    public void CaptureFrame(VideoFrame frame, long timestampUs) => ArgumentNullException.ThrowIfNull(frame);
 
-    public void Dispose() => _disposed = true;
+    /// <summary>Holds nothing, since frames are dropped.</summary>
+    public void Dispose() { }
 }
 
 public sealed class AudioFrameEvent

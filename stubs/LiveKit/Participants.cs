@@ -21,13 +21,10 @@ public abstract class Participant
 
 public sealed class LocalParticipant : Participant
 {
-    private readonly Room _room;
     private readonly ConcurrentDictionary<string, LocalTrackPublication> _publications = new();
 
     // Without a server there is no token check, so the local identity stays empty.
-    internal LocalParticipant(Room room) : base("", "") => _room = room;
-
-    public IReadOnlyDictionary<string, LocalTrackPublication> TrackPublications => _publications;
+    internal LocalParticipant() : base("", "") { }
 
     /// <summary>Gives the track a new sid ("TR_" and 12 hex digits) and records its publication.</summary>
     public Task<LocalTrackPublication> PublishTrackAsync(LocalTrack track, TrackPublishOptions options,
@@ -36,32 +33,18 @@ public sealed class LocalParticipant : Participant
         ArgumentNullException.ThrowIfNull(track);
         ArgumentNullException.ThrowIfNull(options);
         cancellationToken.ThrowIfCancellationRequested();
-        if (!_room.IsConnected || !ReferenceEquals(_room.LocalParticipant, this))
-            throw new InvalidOperationException("The room is not connected.");
         track.ThrowIfDisposed();
-        lock (track)
-        {
-            if (track.Publication is not null) throw new InvalidOperationException("The track is already published.");
-            var sid = "TR_" + Guid.NewGuid().ToString("N")[..12];
-            var publication = new LocalTrackPublication(sid, track, options.Source);
-            track.Publication = publication;
-            track.Sid = sid;
-            _publications[sid] = publication;
-            return Task.FromResult(publication);
-        }
+        var sid = "TR_" + Guid.NewGuid().ToString("N")[..12];
+        var publication = new LocalTrackPublication(sid, track, options.Source);
+        track.Sid = sid;
+        _publications[sid] = publication;
+        return Task.FromResult(publication);
     }
 
     /// <summary>Removes the publication with this sid; the track is left unpublished.</summary>
     public Task UnpublishTrackAsync(string sid)
     {
-        if (!_publications.TryRemove(sid, out var publication))
-            throw new InvalidOperationException($"No published track has sid {sid}.");
-        var track = publication.LocalTrack;
-        lock (track)
-        {
-            track.Publication = null;
-            track.Sid = "";
-        }
+        if (_publications.TryRemove(sid, out var publication)) publication.LocalTrack.Sid = "";
         return Task.CompletedTask;
     }
 }
@@ -89,18 +72,13 @@ public abstract class TrackPublication
     public string Name { get; }
     public TrackKind Kind { get; }
     public TrackSource Source { get; }
-    public bool Muted { get; internal set; }
     public abstract Track? Track { get; }
 }
 
 public sealed class LocalTrackPublication : TrackPublication
 {
     internal LocalTrackPublication(string sid, LocalTrack track, TrackSource source)
-        : base(sid, track.Name, track.Kind, source)
-    {
-        LocalTrack = track;
-        Muted = track.IsMuted;
-    }
+        : base(sid, track.Name, track.Kind, source) => LocalTrack = track;
 
     internal LocalTrack LocalTrack { get; }
     public override Track? Track => LocalTrack;
@@ -114,8 +92,6 @@ public sealed class RemoteTrackPublication : TrackPublication
     /// <summary>Set by subscribing; stays null here because no server delivers a track.</summary>
     public override Track? Track => null;
 
-    /// <summary>Records the wish to receive the track. No track arrives without a server.</summary>
-    public void SetSubscribed(bool subscribed) => Subscribed = subscribed;
-
-    internal bool Subscribed { get; private set; }
+    /// <summary>Accepted and ignored: no track arrives without a server.</summary>
+    public void SetSubscribed(bool subscribed) { }
 }

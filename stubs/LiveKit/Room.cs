@@ -23,7 +23,7 @@ public sealed class Room : IDisposable
     public event EventHandler<TrackSubscribedEventArgs>? TrackSubscribed;
     public event EventHandler<TrackSubscribedEventArgs>? TrackUnsubscribed;
     public event EventHandler<TrackPublishedEventArgs>? TrackPublished;
-    public event EventHandler<TrackUnpublishedEventArgs>? TrackUnpublished;
+    public event EventHandler<TrackPublishedEventArgs>? TrackUnpublished;
     public event EventHandler<RemoteParticipant>? ParticipantDisconnected;
     public event EventHandler? Reconnecting;
     public event EventHandler? Reconnected;
@@ -48,8 +48,7 @@ public sealed class Room : IDisposable
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            if (IsConnected) throw new InvalidOperationException("The room is already connected.");
-            LocalParticipant = new LocalParticipant(this);
+            LocalParticipant = new LocalParticipant();
             IsConnected = true;
         }
         return Task.CompletedTask;
@@ -62,11 +61,7 @@ public sealed class Room : IDisposable
     }
 
     /// <summary>Returns empty publisher and subscriber lists; there is no transport to measure.</summary>
-    public Task<RoomRtcStats> GetRtcStatsAsync()
-    {
-        if (!IsConnected) throw new InvalidOperationException("The room is not connected.");
-        return Task.FromResult(new RoomRtcStats([], []));
-    }
+    public Task<RoomRtcStats> GetRtcStatsAsync() => Task.FromResult(new RoomRtcStats([], []));
 
     public void Dispose()
     {
@@ -107,21 +102,10 @@ public sealed class TrackSubscribedEventArgs : EventArgs
     public RemoteParticipant Participant { get; }
 }
 
+/// <summary>Used for both publication and unpublication.</summary>
 public sealed class TrackPublishedEventArgs : EventArgs
 {
     internal TrackPublishedEventArgs(RemoteTrackPublication publication, RemoteParticipant participant)
-    {
-        Publication = publication;
-        Participant = participant;
-    }
-
-    public RemoteTrackPublication Publication { get; }
-    public RemoteParticipant Participant { get; }
-}
-
-public sealed class TrackUnpublishedEventArgs : EventArgs
-{
-    internal TrackUnpublishedEventArgs(RemoteTrackPublication publication, RemoteParticipant participant)
     {
         Publication = publication;
         Participant = participant;

@@ -1,6 +1,6 @@
 // A plain stand-in for LiveKit's .NET SDK, which no registry serves here.
-// Local tracks wrap a source and can be muted; remote tracks carry only a sid, and their stats
-// are always empty because nothing is received.
+// Local tracks take a source but send nothing, so muting has no effect; remote tracks carry only
+// a sid, and their stats are always empty because nothing is received.
 
 using LiveKit.Proto;
 
@@ -27,51 +27,35 @@ public abstract class LocalTrack : Track, IDisposable
 
     private protected LocalTrack(string name, TrackKind kind) : base("", name, kind) { }
 
-    internal bool IsMuted { get; private set; }
-    internal LocalTrackPublication? Publication { get; set; }
+    /// <summary>Nothing is sent, so there is nothing to silence.</summary>
+    public void Mute() { }
 
-    /// <summary>Marks the track muted, and its publication too if it is published.</summary>
-    public void Mute() => SetMuted(true);
-
-    public void Unmute() => SetMuted(false);
+    public void Unmute() { }
 
     public void Dispose() => _disposed = true;
 
     internal void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed, this);
-
-    private void SetMuted(bool muted)
-    {
-        lock (this)
-        {
-            IsMuted = muted;
-            if (Publication is { } publication) publication.Muted = muted;
-        }
-    }
 }
 
 public sealed class LocalAudioTrack : LocalTrack
 {
-    private LocalAudioTrack(string name, AudioSource source) : base(name, TrackKind.KindAudio) => Source = source;
-
-    internal AudioSource Source { get; }
+    private LocalAudioTrack(string name) : base(name, TrackKind.KindAudio) { }
 
     public static LocalAudioTrack Create(string name, AudioSource source)
     {
         ArgumentNullException.ThrowIfNull(source);
-        return new LocalAudioTrack(name, source);
+        return new LocalAudioTrack(name);
     }
 }
 
 public sealed class LocalVideoTrack : LocalTrack
 {
-    private LocalVideoTrack(string name, VideoSource source) : base(name, TrackKind.KindVideo) => Source = source;
-
-    internal VideoSource Source { get; }
+    private LocalVideoTrack(string name) : base(name, TrackKind.KindVideo) { }
 
     public static LocalVideoTrack Create(string name, VideoSource source)
     {
         ArgumentNullException.ThrowIfNull(source);
-        return new LocalVideoTrack(name, source);
+        return new LocalVideoTrack(name);
     }
 }
 
