@@ -27,31 +27,17 @@ internal sealed class ScreenFrameClock : IDisposable
     /// </summary>
     private static readonly long TimerSpinTicks = Stopwatch.Frequency / 1000;
 
-    /// <summary>
-    /// Without that timer a wait can overshoot by a whole system tick, so the last 16 ms are spun.
-    /// </summary>
-    private static readonly long FallbackSpinTicks = Stopwatch.Frequency * 16 / 1000;
-
-    private readonly TimerHandle? _timer;
+    private readonly TimerHandle _timer;
     private readonly WaitHandle[] _handles;
 
     /// <summary>
-    /// The token's handle is kept so a wait wakes as soon as the share is stopped. Windows before
-    /// 10 1803 refuse the high-resolution flag; there, and where kernel32 is absent, the clock
-    /// falls back to managed waits.
+    /// The token's handle is kept so a wait wakes as soon as the share is stopped. The
+    /// high-resolution flag needs Windows 10 1803, older than the 19041 build the app targets.
     /// </summary>
     public ScreenFrameClock(CancellationToken cancellationToken)
     {
-        try
-        {
-            var handle = CreateWaitableTimerExW(0, null, HighResolutionTimer, TimerAllAccess);
-            if (handle.IsInvalid) handle.Dispose();
-            else _timer = new TimerHandle(handle);
-        }
-        catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
-        {
-        }
-        _handles = _timer is null ? [cancellationToken.WaitHandle] : [_timer, cancellationToken.WaitHandle];
+        _timer = new TimerHandle(CreateWaitableTimerExW(0, null, HighResolutionTimer, TimerAllAccess));
+        _handles = [_timer, cancellationToken.WaitHandle];
     }
 
     /// <summary>
@@ -61,18 +47,14 @@ internal sealed class ScreenFrameClock : IDisposable
     public void WaitUntil(long stopwatchTicks, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var sleepTicks = stopwatchTicks - Stopwatch.GetTimestamp() - (_timer is null ? FallbackSpinTicks : TimerSpinTicks);
+        var sleepTicks = stopwatchTicks - Stopwatch.GetTimestamp() - TimerSpinTicks;
         if (sleepTicks > 0)
         {
             var sleep = TimeSpan.FromTicks((long)(sleepTicks * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency)));
-            if (_timer is not null)
-            {
-                // A negative due time is relative, in 100 ns units, which are TimeSpan ticks.
-                var dueTime = -sleep.Ticks;
-                if (!SetWaitableTimer(_timer.SafeWaitHandle, ref dueTime, 0, 0, 0, false)) throw new Win32Exception();
-                sleep = Timeout.InfiniteTimeSpan;
-            }
-            WaitHandle.WaitAny(_handles, sleep);
+            // A negative due time is relative, in 100 ns units, which are TimeSpan ticks.
+            var dueTime = -sleep.Ticks;
+            if (!SetWaitableTimer(_timer.SafeWaitHandle, ref dueTime, 0, 0, 0, false)) throw new Win32Exception();
+            WaitHandle.WaitAny(_handles);
             cancellationToken.ThrowIfCancellationRequested();
         }
         // Sleep(1) is left out of the spin, because it could oversleep by a whole system tick.
@@ -84,7 +66,7 @@ internal sealed class ScreenFrameClock : IDisposable
         }
     }
 
-    public void Dispose() => _timer?.Dispose();
+    public void Dispose() => _timer.Dispose();
 
     /// <summary>
     /// Lets the native timer be waited on together with the cancellation handle.

@@ -171,10 +171,10 @@ internal sealed class WindowScreenCapture : IDisposable
 
     /// <summary>
     /// Draws the newest queued frame into the caller's width×height bitmap, which graphics draws
-    /// into and pixels holds, and says whether there was one. Older queued frames are skipped,
-    /// because only the latest picture matters to viewers.
+    /// into, and says whether there was one. Older queued frames are skipped, because only the
+    /// latest picture matters to viewers.
     /// </summary>
-    public bool TryReadFrame(int width, int height, byte[] pixels, Graphics graphics)
+    public bool TryReadFrame(int width, int height, Graphics graphics)
     {
         Direct3D11CaptureFrame? frame = null;
         for (var next = _framePool.TryGetNextFrame(); next is not null; next = _framePool.TryGetNextFrame())
@@ -218,25 +218,15 @@ internal sealed class WindowScreenCapture : IDisposable
             var mapped = _context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
-                if (sourceWidth == width && sourceHeight == height)
-                {
-                    // Same size: the rows are copied straight in, which is much cheaper than a
-                    // GDI+ draw.
-                    for (var y = 0; y < height; y++)
-                        Marshal.Copy(mapped.DataPointer + checked((int)(y * mapped.RowPitch)), pixels, y * width * 4, width * 4);
-                }
-                else
-                {
-                    // The window keeps its proportions inside the frame; a window resized during
-                    // the share, or a preview box of another shape, gets black bars.
-                    var scale = Math.Min((double)width / sourceWidth, (double)height / sourceHeight);
-                    var drawWidth = Math.Max(1, (int)Math.Round(sourceWidth * scale));
-                    var drawHeight = Math.Max(1, (int)Math.Round(sourceHeight * scale));
-                    if (drawWidth != width || drawHeight != height) graphics.Clear(Color.Black);
-                    using var source = new Bitmap(sourceWidth, sourceHeight, (int)mapped.RowPitch, PixelFormat.Format32bppRgb, mapped.DataPointer);
-                    graphics.DrawImage(source, new Rectangle((width - drawWidth) / 2, (height - drawHeight) / 2, drawWidth, drawHeight),
-                        0, 0, sourceWidth, sourceHeight, GraphicsUnit.Pixel);
-                }
+                // The window keeps its proportions inside the frame; a window resized during the
+                // share, or a preview box of another shape, gets black bars.
+                var scale = Math.Min((double)width / sourceWidth, (double)height / sourceHeight);
+                var drawWidth = Math.Max(1, (int)Math.Round(sourceWidth * scale));
+                var drawHeight = Math.Max(1, (int)Math.Round(sourceHeight * scale));
+                if (drawWidth != width || drawHeight != height) graphics.Clear(Color.Black);
+                using var source = new Bitmap(sourceWidth, sourceHeight, (int)mapped.RowPitch, PixelFormat.Format32bppRgb, mapped.DataPointer);
+                graphics.DrawImage(source, new Rectangle((width - drawWidth) / 2, (height - drawHeight) / 2, drawWidth, drawHeight),
+                    0, 0, sourceWidth, sourceHeight, GraphicsUnit.Pixel);
             }
             finally
             {
