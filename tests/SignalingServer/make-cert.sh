@@ -11,7 +11,10 @@ if [[ -f "$dir/localhost.crt" && -f "$dir/localhost.key" ]] \
     && cmp -s "$dir/localhost.crt" /usr/local/share/ca-certificates/syrotro-test-localhost.crt; then
   exit 0
 fi
+# A leaf (CA:FALSE) is trusted as itself but can sign no other certificate, so trusting it
+# system-wide vouches for this test server only.
 openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=localhost" \
+  -addext "basicConstraints=critical,CA:FALSE" \
   -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
   -keyout "$dir/localhost.key" -out "$dir/localhost.crt" 2>/dev/null
 cp "$dir/localhost.crt" /usr/local/share/ca-certificates/syrotro-test-localhost.crt
