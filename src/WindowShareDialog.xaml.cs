@@ -92,7 +92,7 @@ public partial class WindowShareDialog : Window
             while (!capture.Closed && System.Diagnostics.Stopwatch.GetElapsedTime(startedAt) < TimeSpan.FromSeconds(2))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (capture.TryReadFrame(512, 288, graphics))
+                if (capture.TryReadFrame(512, 288, pixels, graphics))
                 {
                     var preview = BitmapSource.Create(512, 288, 96, 96, PixelFormats.Bgr32, null, pixels, 512 * 4);
                     // Frozen because it is built on a worker thread and shown on the UI thread.

@@ -1342,7 +1342,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                     // A closed window ends the loop normally. The finished task is then picked up
                     // by StopFinishedWindowShareAsync, which tears the share down.
                     if (windowCapture.Closed) return;
-                    freshFrame = windowCapture.TryReadFrame(width, height, nativeGraphics!);
+                    freshFrame = windowCapture.TryReadFrame(width, height, reusableFrame, nativeGraphics!);
                     if (windowCapture.Closed) return;
                     // A window that has produced no new frame is skipped until the next tick, both
                     // before the first submission and within a second of the last window frame.

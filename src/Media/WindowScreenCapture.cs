@@ -171,10 +171,10 @@ internal sealed class WindowScreenCapture : IDisposable
 
     /// <summary>
     /// Draws the newest queued frame into the caller's width×height bitmap, which graphics draws
-    /// into, and says whether there was one. Older queued frames are skipped, because only the
-    /// latest picture matters to viewers.
+    /// into and pixels holds, and says whether there was one. Older queued frames are skipped,
+    /// because only the latest picture matters to viewers.
     /// </summary>
-    public bool TryReadFrame(int width, int height, Graphics graphics)
+    public bool TryReadFrame(int width, int height, byte[] pixels, Graphics graphics)
     {
         Direct3D11CaptureFrame? frame = null;
         for (var next = _framePool.TryGetNextFrame(); next is not null; next = _framePool.TryGetNextFrame())
