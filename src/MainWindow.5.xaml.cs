@@ -57,11 +57,11 @@ public partial class MainWindow : Window
         var query = SettingsSearchText?.Text?.Trim() ?? "";
         var settings = new (string Label, string Keywords, Action Reveal)[]
         {
-            ("Качество сдачи", "quality", () => CallQuality_Click(this, new RoutedEventArgs())),
+            ("Качество связи", "quality", () => CallQuality_Click(this, new RoutedEventArgs())),
             ("Устройство микрофона", "microphone audio", () => MicrophonePicker.BringIntoView()),
             ("Режим микрофона", "mic mode voice клавиша", () => MicrophoneModePicker.BringIntoView()),
             ("Камера для демонстрации", "camera image видео", () => CameraPicker.BringIntoView()),
-            ("Качество señtri", "screen video экран", () => {
+            ("Качество демонстрации", "screen video экран", () => {
                 // Outside a room this only scrolls to the picker. Inside a room it closes settings
                 // and opens screen sharing.
                 if (_activeRoomId is null) { ScreenQualityPicker.BringIntoView(); return; }
