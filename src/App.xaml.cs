@@ -136,12 +136,13 @@ public partial class App : Application
                     }
                 }
                 // A message must fit in 96 bytes, be complete and end in '\n' (10). Anything else
-                // is dropped. The newline is cut before parsing.
-                if (length == 0 || !pipe.IsMessageComplete || buffer[length - 1] != 10)
+                // is dropped. The newline is cut before parsing. A start with no arguments sends
+                // nothing and only brings the window forward.
+                if (length > 0 && (!pipe.IsMessageComplete || buffer[length - 1] != 10))
                 {
                     continue;
                 }
-                var invite = RoomInvite.Parse(Encoding.ASCII.GetString(buffer, 0, length - 1));
+                var invite = length == 0 ? null : RoomInvite.Parse(Encoding.ASCII.GetString(buffer, 0, length - 1));
                 // The reads above left the UI thread, so window work is sent to the dispatcher.
                 _ = Dispatcher.InvokeAsync(async () =>
                 {
