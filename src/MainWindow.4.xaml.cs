@@ -50,7 +50,9 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            ShowConnectionError(UserFacingError(exception));
+            // A refused message is shown beside the chat; the connection itself is not lost.
+            ChatWarningText.Text = UserFacingError(exception);
+            ChatWarningText.Visibility = Visibility.Visible;
         }
         finally
         {
@@ -139,7 +141,9 @@ public partial class MainWindow : Window
     {
         ConnectionErrorText.Text = message;
         ConnectionErrorText.Visibility = Visibility.Visible;
-        UpdateConnectionStatus("Ошибка подключения", false);
+        // A step that fails while the server stays connected, such as a busy camera, keeps the
+        // connected state and the room list.
+        UpdateConnectionStatus(_signaling.IsConnected ? "Подключено к серверу" : "Ошибка подключения", _signaling.IsConnected);
     }
 
     private static Uri NormalizeServerOrigin(string value)
