@@ -106,8 +106,9 @@ internal sealed class DxgiScreenCapture : IDisposable {
             _duplication.ReleaseFrame();
         }
 
-        // The cursor is drawn after the copy so it stays on top of the frame.
-        if (frameInfo.PointerPosition.Visible) ScreenCursor.Draw(_cursorGraphics!, bounds);
+        // The cursor is drawn after the copy so it stays on top of the frame. A frame without a
+        // mouse update carries no pointer state, so only a reported hidden pointer is left out.
+        if (frameInfo.LastMouseUpdateTime == 0 || frameInfo.PointerPosition.Visible) ScreenCursor.Draw(_cursorGraphics!, bounds);
         return true;
     }
 
