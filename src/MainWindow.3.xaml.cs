@@ -99,6 +99,8 @@ private async Task JoinRoomAsync(RoomInfo room)
         {
         }
 
+        // The media and the signaling room are gone, so no room is shown as joined.
+        ResetActiveRoom(UserFacingError(exception));
         RoomsHint.Text = "Ошибка входа в комнату";
         ShowConnectionError(UserFacingError(exception));
     }
