@@ -336,7 +336,8 @@ public partial class MainWindow
     {
         SourceOverlayStatus.Text = "Обновляем устройства…";
         await RefreshMediaDevicesAsync();
-        SourceOverlayStatus.Text = "Список устройств обновлён.";
+        // The settings status holds what was found, or why the refresh failed.
+        SourceOverlayStatus.Text = MediaSettingsStatus.Text;
     }
 
     private void CloseSourceOverlay_Click(object sender, RoutedEventArgs e) => SourceOverlay.Visibility = Visibility.Collapsed;
