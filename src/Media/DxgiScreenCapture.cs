@@ -16,7 +16,7 @@ internal sealed class DxgiScreenCapture : IDisposable {
     private ID3D11DeviceContext? _context;
     private ID3D11Texture2D? _staging;
     private IDXGIOutputDuplication? _duplication;
-    private GCHandle _previewBuffer;
+    private GCHandle _pinnedDestination;
     private Bitmap? _cursorBitmap;
     private Graphics? _cursorGraphics;
 
@@ -54,9 +54,9 @@ internal sealed class DxgiScreenCapture : IDisposable {
                             });
                             // Pinning lets the Bitmap write the cursor straight into the
                             // destination array; its stride of Width * 4 matches the packed rows.
-                            _previewBuffer = GCHandle.Alloc(destination, GCHandleType.Pinned);
+                            _pinnedDestination = GCHandle.Alloc(destination, GCHandleType.Pinned);
                             _cursorBitmap = new Bitmap(bounds.Width, bounds.Height, bounds.Width * 4,
-                                PixelFormat.Format32bppRgb, _previewBuffer.AddrOfPinnedObject());
+                                PixelFormat.Format32bppRgb, _pinnedDestination.AddrOfPinnedObject());
                             _cursorGraphics = Graphics.FromImage(_cursorBitmap);
                             return;
                         }
@@ -75,7 +75,7 @@ internal sealed class DxgiScreenCapture : IDisposable {
     public bool Capture(Rectangle bounds, byte[] destination) {
         var acquireResult = _duplication!.AcquireNextFrame(4, out var frameInfo, out var resource);
         // Returning here skips ReleaseFrame, because the try block was never entered.
-        if (acquireResult.Code == unchecked((int)0x887A0027)) return false;
+        if (acquireResult == Vortice.DXGI.ResultCode.WaitTimeout) return false;
         acquireResult.CheckError();
 
         try {
@@ -87,7 +87,7 @@ internal sealed class DxgiScreenCapture : IDisposable {
                 int destinationRow = bounds.Width * 4;
                 // Rows are packed, so one copy does it; for a width of 1920 both sides are 7680
                 // bytes.
-                if ((ulong)mapped.RowPitch == (ulong)destinationRow) {
+                if (mapped.RowPitch == (ulong)destinationRow) {
                     Marshal.Copy(mapped.DataPointer, destination, 0, destination.Length);
                 }
                 else {
@@ -116,7 +116,7 @@ internal sealed class DxgiScreenCapture : IDisposable {
         // The Graphics and Bitmap are disposed before the array they draw into is unpinned.
         _cursorGraphics?.Dispose();
         _cursorBitmap?.Dispose();
-        if (_previewBuffer.IsAllocated) _previewBuffer.Free();
+        if (_pinnedDestination.IsAllocated) _pinnedDestination.Free();
         _staging?.Dispose();
         _duplication?.Dispose();
         _context?.Dispose();

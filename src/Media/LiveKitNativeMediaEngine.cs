@@ -491,7 +491,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         if (_remoteAudio.TryGetValue(audio.Sid, out var staleAudio))
         {
             if (ReferenceEquals(staleAudio.Track, audio)) return;
-            RemoveRemote(audio.Sid, staleAudio.Track);
+            RemoveRemoteAudio(audio.Sid, staleAudio.Track);
         }
 
         var cancellation = new CancellationTokenSource();
@@ -627,7 +627,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                 ForgetVideoPublication(room, id);
             foreach (var audio in _remoteAudio.Values)
             {
-                if (audio.ParticipantId == identity) RemoveRemote(audio.Track.Sid, audio.Track);
+                if (audio.ParticipantId == identity) RemoveRemoteAudio(audio.Track.Sid, audio.Track);
             }
         }
     }
@@ -706,7 +706,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         }
         finally
         {
-            RemoveRemote(track.Sid, track);
+            RemoveRemoteAudio(track.Sid, track);
         }
     }
 
@@ -714,7 +714,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
     {
         if (sender is Room eventRoom && !ReferenceEquals(eventRoom, _room)) return;
         if (args.Track is RemoteVideoTrack video) RemoveRemoteVideo(video.Sid, video);
-        else if (args.Track is RemoteAudioTrack audio) RemoveRemote(audio.Sid, audio);
+        else if (args.Track is RemoteAudioTrack audio) RemoveRemoteAudio(audio.Sid, audio);
     }
 
     private async Task ConsumeVideoAsync(RemoteVideo receiver, RemoteVideoSource source, CancellationToken cancellationToken)
@@ -732,7 +732,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
             var frames = 0;
             double? fps = null;
             long nextDiagnosticAt = Stopwatch.GetTimestamp();
-            await foreach (var event_ in stream.WithCancellation(cancellationToken))
+            await foreach (var frameEvent in stream.WithCancellation(cancellationToken))
             {
                 var now = Stopwatch.GetTimestamp();
                 if (isScreen)
@@ -758,14 +758,14 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                         fps = frames / elapsed;
                         if (isScreen && now >= nextDiagnosticAt)
                         {
-                            ScreenShareDiagnostics.Write($"receive track={track.Sid} size={event_.Frame.Width}x{event_.Frame.Height} decoded_callback_fps={fps:0.0} sample_s={elapsed:0.00}");
+                            ScreenShareDiagnostics.Write($"receive track={track.Sid} size={frameEvent.Frame.Width}x{frameEvent.Frame.Height} decoded_callback_fps={fps:0.0} sample_s={elapsed:0.00}");
                             nextDiagnosticAt = now + 5 * Stopwatch.Frequency;
                         }
                         frames = 0;
                         windowStart = now;
                     }
                 }
-                var frame = event_.Frame;
+                var frame = frameEvent.Frame;
                 // Cancellation is rechecked so that no frame is raised after the view was closed.
                 if (cancellationToken.IsCancellationRequested) break;
                 VideoFrameReceived?.Invoke(new NativeVideoFrame(
@@ -809,7 +809,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         remote.Cancellation.Cancel();
         remote.Cancellation.Dispose();
     }
-    private void RemoveRemote(string sid, RemoteAudioTrack? track = null)
+    private void RemoveRemoteAudio(string sid, RemoteAudioTrack? track = null)
     {
         if (!_remoteAudio.TryGetValue(sid, out var audio) || track is not null && !ReferenceEquals(audio.Track, track) ||
             !_remoteAudio.TryRemove(new KeyValuePair<string, RemoteAudio>(sid, audio))) return;
@@ -1269,8 +1269,8 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                 ScreenShareDiagnostics.Write($"capture_fallback track={_screenTrack?.Sid} win32={exception.NativeErrorCode}");
             }
         }
-        using var dxgiCapture = directCapture;
-        using var nativeCapture = window is null && dxgiCapture is null
+        using var dibCapture = directCapture;
+        using var nativeCapture = window is null && dibCapture is null
             ? new Bitmap(sourceWidth, sourceHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb) : null;
         // frameBitmap exists only for a display whose size differs from the encode size. It is the
         // target of the scaled DrawImage, otherwise the capture bitmap is read directly.
@@ -1291,7 +1291,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         var sampleTicks = nextTicks;
         var submittedFrames = 0;
         var nextDiagnosticAt = nextTicks;
-        var track = _screenTrack?.Sid;
+        var trackSid = _screenTrack?.Sid;
         var nextPreviewTicks = nextTicks;
         var previewFrameCap = 0;
         // BGRA is the color order returned by GDI/DXGI, so frames are
@@ -1312,12 +1312,12 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         using var nativeGraphics = nativeFrame is null ? null : Graphics.FromImage(nativeFrame);
         var sourceArea = new Rectangle(sourceX, sourceY, sourceWidth, sourceHeight);
         DxgiScreenCapture? dxgi = null;
-        if (dxgiCapture is not null)
+        if (dibCapture is not null)
         {
             try { dxgi = new DxgiScreenCapture(sourceArea, reusableFrame); }
             catch (Exception exception) when (exception is SharpGen.Runtime.SharpGenException or NotSupportedException)
             {
-                ScreenShareDiagnostics.Write($"capture_fallback track={track} dxgi_code={exception.HResult:X8}");
+                ScreenShareDiagnostics.Write($"capture_fallback track={trackSid} dxgi_code={exception.HResult:X8}");
             }
         }
         using var dxgiResources = dxgi;
@@ -1330,7 +1330,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         var previewTicks = 0L;
         var waitTicks = 0L;
         var backend = windowCapture is not null ? "wgc" : dxgi is not null ? "dxgi" :
-            dxgiCapture is null ? "gdi-bitmap" : "gdi-dib";
+            dibCapture is null ? "gdi-bitmap" : "gdi-dib";
         while (!cancellationToken.IsCancellationRequested)
         {
             try
@@ -1374,17 +1374,17 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                     }
                     catch (SharpGen.Runtime.SharpGenException exception)
                     {
-                        ScreenShareDiagnostics.Write($"capture_fallback track={track} dxgi_code={exception.HResult:X8}");
+                        ScreenShareDiagnostics.Write($"capture_fallback track={trackSid} dxgi_code={exception.HResult:X8}");
                         // Once the duplication path throws, this loop uses the DIB path for the
                         // rest of the session. The current tick is recaptured with it so that a
                         // frame is still submitted.
                         backend = "gdi-dib";
-                        dxgiCapture!.Capture(sourceArea, reusableFrame);
+                        dibCapture!.Capture(sourceArea, reusableFrame);
                     }
                 }
-                else if (dxgiCapture is not null)
+                else if (dibCapture is not null)
                 {
-                    dxgiCapture.Capture(sourceArea, reusableFrame);
+                    dibCapture.Capture(sourceArea, reusableFrame);
                 }
                 else
                 {
@@ -1406,18 +1406,18 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                     }
                     finally { bitmap.UnlockBits(data); }
                 }
-                var read = Stopwatch.GetTimestamp();
+                var captured = Stopwatch.GetTimestamp();
                 if (freshFrame)
                 {
                     freshFrames++;
-                    lastFreshTicks = read;
+                    lastFreshTicks = captured;
                 }
-                captureTicks += read - captureStarted;
+                captureTicks += captured - captureStarted;
                 // LiveKit copies this buffer on CaptureFrame, so it is reused.
                 _screenSource?.CaptureFrame(new LiveKit.Rtc.VideoFrame(width, height, bufferFormat, reusableFrame),
                     rtpTimestamp + (long)((Stopwatch.GetTimestamp() - presentationTimestamp) * (1_000_000.0 / Stopwatch.Frequency)));
                 var submitted = Stopwatch.GetTimestamp();
-                submitTicks += submitted - read;
+                submitTicks += submitted - captured;
                 // Throttle only the UI preview; LiveKit still receives every
                 // captured frame above.
                 var fullScreenPreview = _fullScreenPreview;
@@ -1446,7 +1446,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                 submittedFrames++;
                 if (!firstFrameLogged)
                 {
-                    ScreenShareDiagnostics.Write($"first_capture track={track} delay_ms={Stopwatch.GetElapsedTime(presentationTimestamp).TotalMilliseconds:0}");
+                    ScreenShareDiagnostics.Write($"first_capture track={trackSid} delay_ms={Stopwatch.GetElapsedTime(presentationTimestamp).TotalMilliseconds:0}");
                     firstFrameLogged = true;
                 }
                 var tick = Stopwatch.GetTimestamp();
@@ -1464,8 +1464,8 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                         // Multiplying a tick total by it gives average milliseconds per frame. For
                         // example, 1,666,670 ticks over 60 frames at 10 MHz is about 2.78 ms.
                         var averageMs = 1000d / Stopwatch.Frequency / submittedFrames;
-                        ScreenShareDiagnostics.Write($"capture track={track} source={sourceWidth}x{sourceHeight} size={width}x{height} target_fps={fps} submitted_fps={measured:0.0} sample_s={sample:0.00} backend={backend} prepare_ms={captureTicks * averageMs:0.00} submit_ms={submitTicks * averageMs:0.00} preview_ms={previewTicks * averageMs:0.00} wait_ms={waitTicks * averageMs:0.00}");
-                        ScreenShareDiagnostics.Write($"capture_fresh track={track} fps={freshFrames / sample:0.0} repeated={submittedFrames - freshFrames}");
+                        ScreenShareDiagnostics.Write($"capture track={trackSid} source={sourceWidth}x{sourceHeight} size={width}x{height} target_fps={fps} submitted_fps={measured:0.0} sample_s={sample:0.00} backend={backend} prepare_ms={captureTicks * averageMs:0.00} submit_ms={submitTicks * averageMs:0.00} preview_ms={previewTicks * averageMs:0.00} wait_ms={waitTicks * averageMs:0.00}");
+                        ScreenShareDiagnostics.Write($"capture_fresh track={trackSid} fps={freshFrames / sample:0.0} repeated={submittedFrames - freshFrames}");
                         nextDiagnosticAt = tick + 5 * Stopwatch.Frequency;
                     }
                     StatusChanged?.Invoke($"Демонстрация {width}×{height} · захват {freshFrames / sample:0.0}/{fps} FPS · звук: {_screenAudioStatus}");
@@ -1478,13 +1478,13 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
                 // but never try to catch up a stalled period with a burst of
                 // immediate captures.
                 nextTicks += frameDurationTicks;
-                var wakeTicks = Stopwatch.GetTimestamp();
+                var waitStarted = Stopwatch.GetTimestamp();
                 // If the wait overshot or the capture took longer than a period, the schedule
                 // restarts from now. For example, a 50 ms stall at 60 FPS yields one capture, not
                 // three back-to-back ones.
-                if (wakeTicks > nextTicks) nextTicks = wakeTicks;
+                if (waitStarted > nextTicks) nextTicks = waitStarted;
                 clock.WaitUntil(nextTicks, cancellationToken);
-                waitTicks += Stopwatch.GetTimestamp() - wakeTicks;
+                waitTicks += Stopwatch.GetTimestamp() - waitStarted;
             }
             catch (OperationCanceledException)
             {
@@ -1492,7 +1492,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
             }
             catch (Exception exception)
             {
-                ScreenShareDiagnostics.Write($"capture_error track={track} error={exception.GetType().Name} code={exception.HResult:X8}");
+                ScreenShareDiagnostics.Write($"capture_error track={trackSid} error={exception.GetType().Name} code={exception.HResult:X8}");
                 Error?.Invoke("Ошибка захвата экрана: " + exception.Message);
                 break;
             }
@@ -1661,7 +1661,7 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
         _capture = null;
         CloseAudioDevice(capture);
         // Keys is a snapshot, so removing entries during the loop is allowed.
-        foreach (var trackId in _remoteAudio.Keys) RemoveRemote(trackId);
+        foreach (var trackId in _remoteAudio.Keys) RemoveRemoteAudio(trackId);
         foreach (var trackId in _remoteVideo.Keys) RemoveRemoteVideo(trackId);
         var playback = _playback;
         _playback = null;
@@ -1773,10 +1773,9 @@ public sealed class LiveKitNativeMediaEngine : INativeMediaEngine, IAsyncDisposa
     private static NativeDisplaySource SelectDisplay(string? id)
     {
         var displays = EnumerateDisplays();
-        var selected = displays.FirstOrDefault(display => display.Id == id)
+        return displays.FirstOrDefault(display => display.Id == id)
             ?? displays.FirstOrDefault(display => display.IsPrimary)
             ?? throw new InvalidOperationException("Windows не вернул доступных мониторов.");
-        return selected;
     }
 
     private static IReadOnlyList<NativeDisplaySource> EnumerateDisplays()
