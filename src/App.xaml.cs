@@ -34,8 +34,8 @@ public partial class App : Application
     {
         base.OnStartup(e);
         using var identity = WindowsIdentity.GetCurrent();
-        var security = new WindowsPrincipal(identity);
-        UpdatesAllowed = !security.IsInRole(WindowsBuiltInRole.Administrator);
+        var principal = new WindowsPrincipal(identity);
+        UpdatesAllowed = !principal.IsInRole(WindowsBuiltInRole.Administrator);
         // Unelevated copies share a per-user name from the SID. Elevated copies key on the install
         // folder. C:\Apps\SyroTro\ becomes "C:-Apps-SyroTro", since a backslash acts as a
         // namespace separator in the mutex name.
@@ -82,8 +82,8 @@ public partial class App : Application
         // application before MainWindow exists, so only an explicit Shutdown ends it until then.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         var accounts = new NativeAccountClient();
-        var authentication = new AccountSignInWindow(accounts);
-        var accepted = await authentication.ShowDialogAsync();
+        var signInWindow = new AccountSignInWindow(accounts);
+        var accepted = await signInWindow.ShowDialogAsync();
         if (!accepted)
         {
             Shutdown();

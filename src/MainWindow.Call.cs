@@ -57,7 +57,7 @@ private async Task JoinRoomAsync(RoomInfo room)
         // The room id is set only after the media connects. Until then OnPeerJoined and OnPeerLeft
         // ignore events.
         _activeRoomId = room.Id;
-        _roomDisplayName = result.Self?.Name;
+        _selfDisplayName = result.Self?.Name;
         _chatSenderId = result.Self?.Id;
         _participants.Clear();
         foreach (var peer in result.Peers ?? Array.Empty<ParticipantInfo>())
@@ -615,7 +615,7 @@ private static void WriteVideoFrame(Image target, NativeVideoFrame frame)
         target.Source = bitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null);
     }
     // The stride is width × 4 for Bgra32, e.g. 1280 px wide gives 5120 bytes per row.
-    bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, frame.Width, frame.Height), (Array)frame.Bgra, frame.Width * 4, 0);
+    bitmap.WritePixels(new Int32Rect(0, 0, frame.Width, frame.Height), frame.Bgra, frame.Width * 4, 0);
 }
 
 private void RemoveVideoSource(string trackId)
@@ -732,11 +732,11 @@ private void OpenVideoPopout_Click(object sender, RoutedEventArgs e)
     _videoPopoutImage = image;
     _popoutTrackId = trackId;
     popout.Icon = Icon;
-    popout.PreviewKeyDown += (_, key) =>
+    popout.PreviewKeyDown += (_, args) =>
     {
         var isFullScreen = popout.WindowStyle == WindowStyle.None;
-        if (key.Key != Key.F11
-            && !(key.Key == Key.Escape && isFullScreen))
+        if (args.Key != Key.F11
+            && !(args.Key == Key.Escape && isFullScreen))
         {
             return;
         }
@@ -749,7 +749,7 @@ private void OpenVideoPopout_Click(object sender, RoutedEventArgs e)
         {
             popout.WindowState = WindowState.Maximized;
         }
-        key.Handled = true;
+        args.Handled = true;
     };
     UpdateLocalScreenPreviewRate(_latestVideoFrame?.TrackId == "local-screen");
     popout.Closed += (_, _) =>

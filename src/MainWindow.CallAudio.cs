@@ -182,10 +182,10 @@ public partial class MainWindow
         var menu = new ContextMenu { PlacementTarget = (UIElement)sender };
         var snapshot = new ContextMenuSnapshot(this, menu);
         // Outside a call the saved choice is marked, since no device is open yet.
-        var microphone = (_media.ActiveMicrophoneIndex ?? _preferences.MicrophoneDevice).ToString();
-        var speaker = (_media.ActiveSpeakerIndex ?? _preferences.SpeakerDevice).ToString();
-        snapshot.Add("Микрофон", microphones, microphones.FirstOrDefault(device => device.Id == microphone)!, true);
-        snapshot.Add("Наушники и динамики", speakers, speakers.FirstOrDefault(device => device.Id == speaker)!, false);
+        var microphoneId = (_media.ActiveMicrophoneIndex ?? _preferences.MicrophoneDevice).ToString();
+        var speakerId = (_media.ActiveSpeakerIndex ?? _preferences.SpeakerDevice).ToString();
+        snapshot.Add("Микрофон", microphones, microphones.FirstOrDefault(device => device.Id == microphoneId)!, true);
+        snapshot.Add("Наушники и динамики", speakers, speakers.FirstOrDefault(device => device.Id == speakerId)!, false);
         menu.IsOpen = true;
     }
 

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void RefreshSettingsSearchAsync()
+    private void RefreshSettingsSearch()
     {
         var query = SettingsSearchText?.Text?.Trim() ?? "";
         var settings = new (string Label, string Keywords, Action Reveal)[]

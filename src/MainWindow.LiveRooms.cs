@@ -121,7 +121,7 @@ public partial class MainWindow
         // The self card always comes first. Its name falls back from the room name to the account
         // name to the preference.
         ParticipantsPanel.Children.Add(CreateParticipantCard(
-            _roomDisplayName ?? _accounts.DisplayName ?? _preferences.DisplayName,
+            _selfDisplayName ?? _accounts.DisplayName ?? _preferences.DisplayName,
             !_media.IsMicrophoneEnabled,
             true));
         // Remote cards follow, sorted by name in the current culture, ignoring case.
@@ -221,7 +221,7 @@ public partial class MainWindow
         menu.ItemContainerStyle = (Style)FindResource("ParticipantMenuItemStyle");
         var panel = new StackPanel();
         var title = new TextBlock { Text = participantName, FontWeight = FontWeights.SemiBold, Margin = new Thickness(2, 0, 2, 8) };
-        var value = new TextBlock
+        var volumeLabel = new TextBlock
         {
             Text = $"Громкость · {Math.Round(_media.GetParticipantVolume(participantName) * 100)}%",
             FontSize = 10,
@@ -244,7 +244,7 @@ public partial class MainWindow
             // name share one saved volume. The saved value is read back from _media after the set.
             _preferences.ParticipantVolumes[participantName] = _media.GetParticipantVolume(participantName);
             SavePreferencesQuietly();
-            value.Text = $"Громкость · {Math.Round(slider.Value)}%";
+            volumeLabel.Text = $"Громкость · {Math.Round(slider.Value)}%";
         };
         var mute = new Button { Content = "Заглушить для меня", Margin = new Thickness(0, 10, 0, 5), Padding = new Thickness(9, 6, 9, 6) };
         // Setting the slider raises ValueChanged, which applies and saves the volume. If it
@@ -253,7 +253,7 @@ public partial class MainWindow
         var reset = new Button { Content = "Сбросить громкость", Padding = new Thickness(9, 6, 9, 6) };
         reset.Click += (_, _) => { slider.Value = 100; menu.IsOpen = false; };
         panel.Children.Add(title);
-        panel.Children.Add(value);
+        panel.Children.Add(volumeLabel);
         panel.Children.Add(slider);
         panel.Children.Add(mute);
         panel.Children.Add(reset);
@@ -350,7 +350,7 @@ public partial class MainWindow
         // highlighted room, a count of 0 and no participant cards.
         _activeRoomId = null;
         StopCallAudio();
-        _roomDisplayName = null;
+        _selfDisplayName = null;
         _chatSenderId = null;
         _participants.Clear();
         _showingLocalScreen = false;

@@ -29,9 +29,9 @@ internal static class DirectShowDeviceEnumerator
                 monikers == null) return names;
             // A zero pointer means no fetched count is wanted. Next returns 0 only when it fetched
             // the one moniker, so any other result ends the loop.
-            var requestedCount = nint.Zero;
+            var fetchedCount = nint.Zero;
             var monikerBuffer = new IMoniker[1];
-            while (monikers.Next(1, monikerBuffer, requestedCount) == 0)
+            while (monikers.Next(1, monikerBuffer, fetchedCount) == 0)
             {
                 var moniker = monikerBuffer[0];
                 object? bagObject = null;

@@ -31,8 +31,8 @@ public sealed class ClientTokenStore
         {
             if (!File.Exists(_filePath)) return null;
             var cipher = File.ReadAllBytes(_filePath);
-            var protectedToken = ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser);
-            var token = System.Text.Encoding.UTF8.GetString(protectedToken).Trim();
+            var tokenBytes = ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser);
+            var token = System.Text.Encoding.UTF8.GetString(tokenBytes).Trim();
             // A token that is empty after trimming or longer than 16000 characters counts as
             // absent.
             return token.Length is > 0 and <= 16000 ? token : null;
