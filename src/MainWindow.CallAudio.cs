@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using SyroTro.Native.Media;
-using SyroTro.Native.Services;
 
 namespace SyroTro.Native;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using SyroTro.Native.Media;
 using SyroTro.Native.Models;
 using SyroTro.Native.Services;
 

@@ -1,13 +1,9 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using SyroTro.Native.Media;
-using SyroTro.Native.Models;
 using SyroTro.Native.Services;
 
 namespace SyroTro.Native;

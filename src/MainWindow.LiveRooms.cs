@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using SyroTro.Native.Models;
-using SyroTro.Native.Services;
 
 namespace SyroTro.Native;
 

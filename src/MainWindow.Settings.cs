@@ -1,18 +1,10 @@
 using SyroTro.Native.Models;
 using SyroTro.Native.Media;
 using SyroTro.Native.Services;
-using LiveKit.Proto;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Threading.Channels;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfClipboard = System.Windows.Clipboard;
 using System.Windows.Media;
 using Orientation = System.Windows.Controls.Orientation;
 

@@ -2,24 +2,15 @@ namespace SyroTro.Native;
 
 using System;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.IO.Compression;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using SyroTro.Native.Media;
 using SyroTro.Native.Rooms;
-using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
 
 public partial class MainWindow : Window
 {

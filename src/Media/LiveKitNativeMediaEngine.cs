@@ -10,7 +10,6 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using OpenCvSharp;
 using Graphics = System.Drawing.Graphics;
-using Size = System.Drawing.Size;
 using Bitmap = System.Drawing.Bitmap;
 using Rectangle = System.Drawing.Rectangle;
 

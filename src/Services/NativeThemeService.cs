@@ -1,28 +1,7 @@
-using System.Net.Http;
-using System.Net.Http.Json;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using NAudio.Wave;
-using NAudio.CoreAudioApi;
-using SocketIOClient;
-using System.Windows.Media.Animation;
-using Microsoft.Win32;
-using NAudio.Wave.SampleProviders;
-using System.IO.Compression;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using System.Windows.Interop;
-using System.Security.Cryptography;
-using LivekitRtc = LiveKit.Rtc;
-using System.Net.Mail;
-using System.Net.WebSockets;
-using System.Threading.Channels;
 
 namespace SyroTro.Native.Services
 {
