@@ -101,11 +101,11 @@ public partial class MainWindow : Window
                 double? fps = track == "local-screen"
                     ? _media.ReadScreenSubmittedFps()
                     : (_latestVideoFrame is { ReceivedAt: not 0 } frame && frame.TrackId == track && Stopwatch.GetElapsedTime(frame.ReceivedAt) < TimeSpan.FromSeconds(3) ? frame.IncomingFps : null);
-                var (id, bitrate) = await _media.ReadVideoMarkAsync(track);
+                var (id, lossPercent) = await _media.ReadVideoMarkAsync(track);
                 // The room is read before the awaits above. If the user left or switched rooms
                 // meanwhile, the mark is refused so it is never filed against a different room.
                 if (room is null || room != _activeRoomId) throw new InvalidOperationException("Комната изменилась.");
-                var result = await _signaling.MarkCallAsync(new { trackId = id, fps, videoLossPercent = bitrate, audioLossPercent = latest?.LossPercent, rttMs = latest?.RoundTripMs, jitterMs = latest?.JitterMs });
+                var result = await _signaling.MarkCallAsync(new { trackId = id, fps, videoLossPercent = lossPercent, audioLossPercent = latest?.LossPercent, rttMs = latest?.RoundTripMs, jitterMs = latest?.JitterMs });
                 if (!result.Ok) throw new InvalidOperationException(result.Error ?? "Сервер не подтвердил метку.");
                 var moment = DateTimeOffset.FromUnixTimeMilliseconds(result.At);
                 // This gives a two-minute window centred on the mark. For example, At =
